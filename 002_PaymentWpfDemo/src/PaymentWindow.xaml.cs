@@ -408,12 +408,13 @@ namespace PaymentWpfDemo
                     await FinalizeSessionAsync(_sessionId, "cancelled", "Payment cancelled by user.");
                 }
                 // IsClosing is true once dispatcher shutdown has begun; in that case the dialog
-                // and the second shutdown are skipped.
-                if (!IsClosing)
+                // and the second shutdown are skipped. After Back, ProcessView is already hidden
+                // and method selection shows again, so they are skipped too and a method can be
+                // chosen again.
+                if (!IsClosing && ProcessView.Visibility == Visibility.Visible)
                 {
                     // ShowError blocks on a message box until it is dismissed, and then
-                    // CompleteCancelled exits with code 2. This path is also taken after Back,
-                    // once the cancelled flow unwinds.
+                    // CompleteCancelled exits with code 2, as after the countdown expires.
                     ShowError("To‘lov bekor qilindi.");
                     CompleteCancelled("To‘lov bekor qilindi.");
                 }
