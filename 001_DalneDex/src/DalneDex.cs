@@ -15,6 +15,7 @@ using System.IO;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
 using Resto.Front.Api.Data.Orders;
@@ -337,6 +338,10 @@ namespace DalneDex
 
                     Log("PaymentWpfDemo.exe STARTED. PID=" + process.Id);
 
+                    // Stderr is drained from the start, so an app that writes more than the pipe
+                    // holds is never blocked and can still exit.
+                    Task<string> errorReader = process.StandardError.ReadToEndAsync();
+
                     try
                     {
                         // Waits up to 5 s for the app's message loop to go idle. This throws for a
@@ -418,10 +423,9 @@ namespace DalneDex
 
                     try
                     {
-                        // Stderr is read only after the app exits, and the whole text, trimmed,
-                        // becomes the message. If it is empty, a fixed text replaces it below for
-                        // non-zero codes.
-                        errorMessage = process.StandardError.ReadToEnd().Trim();
+                        // The stderr text read while the app ran, trimmed, becomes the message.
+                        // If it is empty, a fixed text replaces it below for non-zero codes.
+                        errorMessage = errorReader.Result.Trim();
                     }
                     catch (Exception ex)
                     {

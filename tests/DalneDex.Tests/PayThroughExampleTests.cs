@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace DalneDex.Tests
@@ -37,8 +38,13 @@ namespace DalneDex.Tests
             {
                 process.StandardInput.WriteLine(outcome);
                 process.StandardInput.Close();
-                output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
+                Task<string> reader = process.StandardOutput.ReadToEndAsync();
+
+                // A payment that never ends is killed, so its test fails instead of hanging.
+                if (!process.WaitForExit(60000))
+                    process.Kill();
+
+                output = reader.Result;
                 return process.ExitCode;
             }
         }
@@ -75,6 +81,17 @@ namespace DalneDex.Tests
             Assert.Equal(1, exitCode);
             string[] lines = output.Trim().Split('\n');
             Assert.Equal(message, lines[lines.Length - 1].Trim());
+        }
+
+        [Fact]
+        public void MessageLargerThanThePipeStillEndsThePayment()
+        {
+            string message = new string('x', 100000);
+            string output;
+            int exitCode = RunExample("1 " + message, out output);
+
+            Assert.Equal(1, exitCode);
+            Assert.EndsWith(message, output.Trim(), StringComparison.Ordinal);
         }
     }
 }
