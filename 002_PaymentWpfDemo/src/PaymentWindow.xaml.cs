@@ -52,11 +52,6 @@ namespace PaymentWpfDemo
         /// value other than "face" as palm when choosing URL prefixes, charge type and video.
         /// </summary>
         private string _paymentMethod;
-        /// <summary>
-        /// Set only after step 1 succeeds. A non-empty value is what makes the error and cancel
-        /// paths call FinalizeSessionAsync.
-        /// </summary>
-        private string _sessionId;
         private string _tempId;
         /// <summary>
         /// Seconds shown and enforced by the on-screen countdown. Session polling and the charge
@@ -285,6 +280,12 @@ namespace PaymentWpfDemo
                 _cts.Cancel();
             }
             _cts = new CancellationTokenSource();
+            // This run keeps its own source and session id, so an earlier flow still unwinding
+            // after Back can't finalize, stop or end this one.
+            CancellationTokenSource cts = _cts;
+            // Set only after step 1 succeeds. A non-empty value is what makes the error and cancel
+            // paths call FinalizeSessionAsync.
+            string sessionId = null;
 
             // Buttons are disabled before any await so a second tap can't start a parallel flow.
             SetMethodButtonsEnabled(false);
@@ -319,10 +320,10 @@ namespace PaymentWpfDemo
 
                 // Step 1; throws if the server returns no session_id. From the next line on, the
                 // catch blocks will finalize this session.
-                PaymentSessionResponse session = await CreatePaymentSessionAsync(_cts.Token);
-                _sessionId = session.session_id;
+                PaymentSessionResponse session = await CreatePaymentSessionAsync(cts.Token);
+                sessionId = session.session_id;
                 Log("STEP 1 COMPLETE: PAYMENT SESSION CREATED");
-                Log("SESSION ID   : " + _sessionId);
+                Log("SESSION ID   : " + sessionId);
 
                 StatusText.Text = "To‘lov kutilmoqda...";
                 StatusHint.Text = method == "palm" ? "Kaftingizni skanerga tuting." : "Yuzingizni skaner oldida tuting.";
@@ -331,7 +332,7 @@ namespace PaymentWpfDemo
                 // Step 2; returns only on state "ok" with a temp_id. Otherwise it throws:
                 // TimeoutException after its own 90 seconds, or OperationCanceledException when
                 // the countdown or a button cancels.
-                PaymentStatusResult status = await WaitPaymentSessionAsync(_sessionId, _cts.Token);
+                PaymentStatusResult status = await WaitPaymentSessionAsync(sessionId, cts.Token);
                 _tempId = status.TempId;
                 Log("STEP 2 COMPLETE: PAYMENT SESSION STATUS = OK");
                 Log("TEMP ID      : " + _tempId);
@@ -342,7 +343,7 @@ namespace PaymentWpfDemo
                 Log("STEP 3 START: CHARGE PAYMENT");
                 Log("CHARGE TEMP ID: " + _tempId);
 
-                ChargeResult charge = await ChargePaymentAsync(_tempId, _cts.Token);
+                ChargeResult charge = await ChargePaymentAsync(_tempId, cts.Token);
 
                 Log("STEP 3 COMPLETE: CHARGE RESPONSE RECEIVED");
 
@@ -362,11 +363,11 @@ namespace PaymentWpfDemo
                         ". Message=" + chargeErrorMessage,
                         true);
 
-                    if (!string.IsNullOrWhiteSpace(_sessionId))
+                    if (!string.IsNullOrWhiteSpace(sessionId))
                     {
                         // The session is reported as failed before the process exits;
                         // FinalizeSessionAsync never throws.
-                        await FinalizeSessionAsync(_sessionId, "failed", chargeErrorMessage);
+                        await FinalizeSessionAsync(sessionId, method, "failed", chargeErrorMessage);
                     }
 
                     CompleteError(chargeErrorMessage, chargeExitCode);
@@ -386,11 +387,11 @@ namespace PaymentWpfDemo
                 // The receipt is written before the session is finalized. If writing throws, the
                 // general catch below finalizes the session as failed and exits with 1, even
                 // though the charge already came back PAID.
-                CreateCPayFile(charge);
+                CreateCPayFile(charge, method);
                 Log("STEP 4 COMPLETE: CPAY FILE CREATED SUCCESSFULLY.");
 
                 Log("STEP 5 START: FINALIZING PAYMENT SESSION");
-                await FinalizeSessionAsync(_sessionId, "success", "Payment completed successfully.");
+                await FinalizeSessionAsync(sessionId, method, "success", "Payment completed successfully.");
                 Log("STEP 5 COMPLETE: PAYMENT SESSION FINALIZED");
 
                 StatusText.Text = "To‘lov muvaffaqiyatli yakunlandi.";
@@ -403,15 +404,15 @@ namespace PaymentWpfDemo
             catch (OperationCanceledException)
             {
                 Log("PAYMENT CANCELLED.", true);
-                if (!string.IsNullOrWhiteSpace(_sessionId))
+                if (!string.IsNullOrWhiteSpace(sessionId))
                 {
-                    await FinalizeSessionAsync(_sessionId, "cancelled", "Payment cancelled by user.");
+                    await FinalizeSessionAsync(sessionId, method, "cancelled", "Payment cancelled by user.");
                 }
                 // IsClosing is true once dispatcher shutdown has begun; in that case the dialog
-                // and the second shutdown are skipped. After Back, ProcessView is already hidden
-                // and method selection shows again, so they are skipped too and a method can be
-                // chosen again.
-                if (!IsClosing && ProcessView.Visibility == Visibility.Visible)
+                // and the second shutdown are skipped. After Back, ProcessView is hidden, or shows
+                // a newer flow whose own source is in _cts, so they are skipped too and a method
+                // can be chosen again.
+                if (!IsClosing && _cts == cts && ProcessView.Visibility == Visibility.Visible)
                 {
                     // ShowError blocks on a message box until it is dismissed, and then
                     // CompleteCancelled exits with code 2, as after the countdown expires.
@@ -422,20 +423,25 @@ namespace PaymentWpfDemo
             catch (Exception ex)
             {
                 Log("PAYMENT ERROR: " + ex.ToString(), true);
-                if (!string.IsNullOrWhiteSpace(_sessionId))
+                if (!string.IsNullOrWhiteSpace(sessionId))
                 {
-                    await FinalizeSessionAsync(_sessionId, "failed", ex.Message);
+                    await FinalizeSessionAsync(sessionId, method, "failed", ex.Message);
                 }
-                if (!IsClosing)
+                // Likewise, a flow that Back has left ends here without shutting down.
+                if (!IsClosing && _cts == cts && ProcessView.Visibility == Visibility.Visible)
                 {
                     CompleteError(ex.Message);
                 }
             }
             finally
             {
-                StopPaymentCountdown();
+                // A flow that a newer one replaced leaves the countdown and buttons to that one.
+                if (_cts == cts)
+                {
+                    StopPaymentCountdown();
+                }
 
-                if (!IsClosing)
+                if (!IsClosing && _cts == cts)
                 {
                     SetMethodButtonsEnabled(true);
                 }
@@ -527,7 +533,7 @@ namespace PaymentWpfDemo
         /// and message. It is best effort: a blank id returns at once, and every exception is
         /// logged and swallowed, so callers on error paths never fail a second time.
         /// </summary>
-        private async Task FinalizeSessionAsync(string sessionId, string state, string message = null)
+        private async Task FinalizeSessionAsync(string sessionId, string method, string state, string message = null)
         {
             if (string.IsNullOrWhiteSpace(sessionId))
             {
@@ -538,9 +544,9 @@ namespace PaymentWpfDemo
             try
             {
                 // The prefix must match the one used when the session was created, which holds
-                // because both read the same _paymentMethod.
+                // because the flow that created it passes its own method.
                 string finalizePaymentPrefix =
-                    string.Equals(_paymentMethod, "face", StringComparison.OrdinalIgnoreCase)
+                    string.Equals(method, "face", StringComparison.OrdinalIgnoreCase)
                         ? "facepay"
                         : "palmpay";
 
@@ -551,7 +557,7 @@ namespace PaymentWpfDemo
                     sessionId +
                     "/finalize";
 
-                Log("FINALIZE PAYMENT METHOD: " + _paymentMethod);
+                Log("FINALIZE PAYMENT METHOD: " + method);
                 Log("FINALIZE PAYMENT PREFIX: " + finalizePaymentPrefix);
 
                 // state is "success", "failed" or "cancelled" from the callers in this file. A
@@ -1190,7 +1196,7 @@ namespace PaymentWpfDemo
         /// folder, creating the folder if needed. Status is always "PAID", because it is called
         /// only after a paid charge, and fiskal_url is left empty.
         /// </summary>
-        private void CreateCPayFile(ChargeResult charge)
+        private void CreateCPayFile(ChargeResult charge, string method)
         {
             const string folder = @"C:\SolviLio";
 
@@ -1214,7 +1220,7 @@ namespace PaymentWpfDemo
                 MaskedPan = charge.MaskedPan,
                 Status = "PAID",
                 Type =
-                    string.Equals(_paymentMethod, "face", StringComparison.OrdinalIgnoreCase)
+                    string.Equals(method, "face", StringComparison.OrdinalIgnoreCase)
                         ? "FACE"
                         : "PALM",
                 FiskalUrl = ""
