@@ -948,7 +948,7 @@ namespace PaymentWpfDemo
             var payload = new
             {
                 orderId = Guid.NewGuid().ToString(),
-                merchantId = "M-GALLANOR",
+                merchantId = _config.MerchantId,
                 terminalId = _config.TerminalId,
                 type = chargeType,
                 tempId = tempId,
@@ -962,7 +962,7 @@ namespace PaymentWpfDemo
             Log("CHARGE URL       : " + url);
             Log("CHARGE PATH      : " + path);
             Log("CHARGE ORDER ID  : " + _paymentId);
-            Log("CHARGE MERCHANT  : M-GALLANOR");
+            Log("CHARGE MERCHANT  : " + _config.MerchantId);
             Log("CHARGE TERMINAL  : " + _config.TerminalId);
             Log("CHARGE SELECTED METHOD: " + _paymentMethod);
             Log("CHARGE TYPE      : " + chargeType);
