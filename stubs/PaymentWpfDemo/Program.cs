@@ -1,5 +1,5 @@
 /*
- * Stand-in for the WPF payment window (002_PaymentWpfDemo) where WPF cannot run. It prints the
+ * Stand-in for the WPF payment window (PaymentWpfDemo) where WPF cannot run. It prints the
  * arguments it got, then asks on its console for the outcome that the person at the kiosk gives,
  * one line "<exit code> [message]", writes the message (if any) to stderr and exits with that
  * code. A line that is not a code is asked again; a closed console exits 2, like closing the window.

@@ -16,10 +16,10 @@ namespace DalneDex.Tests
 
         private static string FindExampleDirectory()
         {
-            // tests/DalneDex.Tests/bin/<configuration>/net48 -> 001_DalneDex/example/bin/<configuration>/net48
+            // tests/DalneDex.Tests/bin/<configuration>/net48 -> DalneDex/example/bin/<configuration>/net48
             DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
             DirectoryInfo root = output.Parent.Parent.Parent.Parent.Parent;
-            return Path.Combine(root.FullName, "001_DalneDex", "example", "bin", output.Parent.Name, output.Name);
+            return Path.Combine(root.FullName, "DalneDex", "example", "bin", output.Parent.Name, output.Name);
         }
 
         private static int RunExample(string outcome, out string output)
