@@ -71,8 +71,7 @@ namespace PaymentWpfDemo
         private int _lastDisplayedCountdownSeconds = -1;
 
         /// <summary>
-        /// Sent as merchant_id when a session is created; the session log line prints the same
-        /// literal.
+        /// Sent as merchant_id when a session is created, and printed in the session log.
         /// </summary>
         private const string SessionMerchantId = "00000000-0000-0000-0000-000000000202";
         /// <summary>
@@ -646,7 +645,7 @@ namespace PaymentWpfDemo
             Log("SESSION AMOUNT      : " + _sum.ToString("N2") + " UZS");
             Log("SESSION TOTAL_SUM   : " + totalSum.ToString());
             Log("SESSION ORDER_ID    : " + _orderId);
-            Log("SESSION MERCHANT_ID : 00000000-0000-0000-0000-000000000202");
+            Log("SESSION MERCHANT_ID : " + SessionMerchantId);
             Log("SESSION REQUEST BODY: " + body);
             Log("------------------------------------------------------------");
 
