@@ -2084,7 +2084,7 @@ namespace PaymentWpfDemo
         /// </summary>
         private void HomepageVideo_MediaFailed(
             object sender,
-            System.Windows.ExceptionRoutedEventArgs e)
+            ExceptionRoutedEventArgs e)
         {
             string errorMessage =
                 e != null && e.ErrorException != null
@@ -2177,7 +2177,7 @@ namespace PaymentWpfDemo
         /// </summary>
         private void PaymentVideo_MediaFailed(
             object sender,
-            System.Windows.ExceptionRoutedEventArgs e)
+            ExceptionRoutedEventArgs e)
         {
             string errorMessage =
                 e != null && e.ErrorException != null
